@@ -60,22 +60,24 @@ namespace ValreNex.Utilities.PerformanceCountersHelper
         {
             PerformanceCounter instance = null;
 
-            // The Contains check and the Add below are separate calls, so two threads asking for a
-            // new name at once can both miss here; the second Add then throws on the duplicate
-            // key, and the public callers swallow that and return 0.
-            if (!m_instances.Contains(instanceName))
+            // The Contains check and the Add below are taken under one lock on the SyncRoot, so
+            // two threads asking for a new name at once open and zero only one counter between them.
+            lock (m_instances.SyncRoot)
             {
-                // Opened writable (readOnly false), so this fails if the category or counter is
-                // not registered; every caller catches that and reports 0 instead.
-                instance = new PerformanceCounter(m_category, m_counterName, instanceName, false);
-                // A fresh counter object resets the shared value to zero, so any value already
-                // written under this category, counter and instance name is lost the first time
-                // this object touches it.
-                instance.RawValue = 0; // Ensure the counters are at starting value
-                m_instances.Add(instanceName, instance);
+                if (!m_instances.Contains(instanceName))
+                {
+                    // Opened writable (readOnly false), so this fails if the category or counter is
+                    // not registered; every caller catches that and reports 0 instead.
+                    instance = new PerformanceCounter(m_category, m_counterName, instanceName, false);
+                    // A fresh counter object resets the shared value to zero, so any value already
+                    // written under this category, counter and instance name is lost the first time
+                    // this object touches it.
+                    instance.RawValue = 0; // Ensure the counters are at starting value
+                    m_instances.Add(instanceName, instance);
+                }
+                else
+                    instance = (PerformanceCounter)m_instances[instanceName];
             }
-            else
-                instance = (PerformanceCounter)m_instances[instanceName];
 
             return instance;
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Threading;
 using ValreNex.Utilities.PerformanceCountersHelper;
 using Xunit;
 
@@ -105,6 +106,36 @@ namespace ValreNex.Utilities.PerformanceCountersHelper.Tests
             CounterInstanceEnvoy counter = new CounterInstanceEnvoy("PCH.Tests.NeverRegistered", "missing");
             Assert.Equal(0, counter.Increment());
             Assert.Equal(0, counter.RawValue());
+        }
+
+        [Fact]
+        public void ConcurrentFirstIncrementsOfNewInstanceAreAllCounted()
+        {
+            const int threads = 8;
+            Load("PCH.Tests.Concurrent", true, "calls");
+
+            for (int round = 0; round < 200; round++)
+            {
+                CounterInstanceEnvoy counter = new CounterInstanceEnvoy("PCH.Tests.Concurrent", "calls");
+                string name = "round" + round;
+                Barrier barrier = new Barrier(threads);
+                Thread[] workers = new Thread[threads];
+                for (int i = 0; i < threads; i++)
+                {
+                    workers[i] = new Thread(() =>
+                    {
+                        barrier.SignalAndWait();
+                        counter.Increment(name);
+                    });
+                    workers[i].Start();
+                }
+                foreach (Thread worker in workers)
+                {
+                    worker.Join();
+                }
+
+                Assert.Equal(threads, counter.RawValue(name));
+            }
         }
     }
 }
