@@ -449,9 +449,7 @@ namespace ValreNex.Utilities.PerformanceCountersHelper
             // the next line throws NullReferenceException.
             Hashtable counterDictionary = (Hashtable)m_Categories[category];
             // An unknown counter name returns null rather than throwing.
-            CounterInstanceEnvoy shortcut = (CounterInstanceEnvoy)counterDictionary[counterName];
-
-            return shortcut;
+            return (CounterInstanceEnvoy)counterDictionary[counterName];
         }
 
         /// <summary>
@@ -466,7 +464,6 @@ namespace ValreNex.Utilities.PerformanceCountersHelper
                 // For each of the categories ..
                 foreach (DictionaryEntry entry in m_Categories)
                 {
-                    string name = (string)entry.Key;
                     Hashtable table = (Hashtable)entry.Value;
 
                     // For each of the counters
